@@ -120,6 +120,8 @@ namespace SELSARIA
             {
                 m_LogStreamWriter.Close();
                 m_logFileHandle.Close();
+                m_LogStreamWriter = null;
+                m_logFileHandle = null;
             }
         }
 

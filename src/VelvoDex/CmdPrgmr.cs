@@ -87,6 +87,15 @@ namespace VelvoDex
 
         internal const byte SOF = 0x01;
     }
+    enum StopCodes
+    {
+        SUCCESS = 0,
+        CMD_COMPLETE = (int)CmdPrgmr.RemoteState.REMOTE_STATE_IDLE,
+        USER_CALL_BACK = (int)CmdPrgmr.RemoteState.REMOTE_STATE_ACTIVE,
+        FAILED_TO_FIND_USB_DEVICE = -1,
+        FAILED_TO_CLAIM_INTERFACE = -2,
+        USB_WRITE_FAILED = -3,
+    }
     public delegate void ProgressBarDone();
     public delegate void ResetProgressBar();
     public delegate void SetProgressBarMaximumValue(int value);

@@ -2,6 +2,11 @@ using System;
 
 namespace VelvoDex
 {
+    static class KeyConstants
+    {
+        internal const UInt16 HARDWARE_KEY = 0xA55A;
+    }
+
     static class Crypt
     {
         internal static void DecryptBlock(ref byte[] block, int offset, uint blockSize, UInt16 baseCode, UInt32 blockIndex)

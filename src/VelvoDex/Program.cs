@@ -731,10 +731,10 @@ namespace VelvoDex
             UpdateProgressBar();
             UpdateProgressText("Resetting remote");
             UpdateProgressBar();
-            oUtils.SetGetRemote((byte)utils.RemoteState.REMOTE_RESET);
+            oUtils.SetGetRemote((byte)CmdPrgmr.RemoteState.REMOTE_STATE_RESET_ENABLE);
             // The remote is held in reset for 3 seconds before being killed.
             System.Threading.Thread.Sleep(3000);
-            oUtils.SetGetRemote((byte)utils.RemoteState.REMOTE_KILL);
+            oUtils.SetGetRemote((byte)CmdPrgmr.RemoteState.REMOTE_STATE_RESET_DISABLE);
             UpdateProgressBar();
 
             return 0;

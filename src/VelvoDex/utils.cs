@@ -17,7 +17,7 @@ namespace VelvoDex
             CmdPkt oCmdPkt = new CmdPkt();
             RspPkt oRspPkt = null;
 
-            oCmdPkt.command = (byte)CmdPrgmr.Command.ENABLE_FLASH;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_ENABLE_FLASH;
 
             if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS)
             {
@@ -44,7 +44,7 @@ namespace VelvoDex
             RspPkt oRspPkt = null;
 
 
-            oCmdPkt.command = (byte)CmdPrgmr.Command.DISABLE_FLASH;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_DISABLE_FLASH;
 
             if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)0)
             {
@@ -70,7 +70,7 @@ namespace VelvoDex
             CmdPkt oCmdPkt = new CmdPkt();
             rspPkt = null;
 
-            oCmdPkt.command = (byte)(CmdPrgmr.Command.READ_FLASH_ID);
+            oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_GET_DEVICE_ID);
             int rc;
 
             if ((rc = sendCmdPkt(oCmdPkt)) == (int)StopCodes.SUCCESS)
@@ -90,7 +90,7 @@ namespace VelvoDex
             RspPkt oRspPkt = null;
 
             // CmdPkt
-            oCmdPkt.command = (byte)(CmdPrgmr.Command.ERASE_FLASH);
+            oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_ERASE_DATA);
             oCmdPkt.data[0] = blockSize;
 
             System.Diagnostics.Debug.Assert(address <= 0xff0000);
@@ -105,16 +105,16 @@ namespace VelvoDex
                 {
                     sendSpinStatus("Erasing Data Flash");
                     stopCode = GetRspPkt(out oRspPkt);
-                } while (stopCode == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)PollCodes.BUSY);
+                } while (stopCode == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_IN_PROGRESS);
                 if (oRspPkt != null && stopCode != (int)StopCodes.SUCCESS)
                 {
                     stopCode = oRspPkt.data[0];
                 }
                 if (stopCode != (int)StopCodes.SUCCESS)
                 {
-                    stopCode = (int)PollCodes.FAILED;
+                    stopCode = (int)CmdPrgmr.StatusCodes.STATUS_ERROR;
                 }
-                else if (oRspPkt.status == (byte)PollCodes.FAILED)
+                else if (oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_ERROR)
                 {
                     stopCode = oRspPkt.data[0];
                 }
@@ -230,7 +230,7 @@ namespace VelvoDex
             RspPkt oRspPkt = new RspPkt();
             rspData = null;
 
-            oCmdPkt.command = (byte)CmdPrgmr.Command.READ_FLASH;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_READ_DATA;
 
             oCmdPkt.data[0] = (byte)address;
             oCmdPkt.data[1] = (byte)(address >> 8);
@@ -273,7 +273,7 @@ namespace VelvoDex
             rspData = null;
             UInt32 startAddr = fd.beginAddr;
             UInt32 byteCount = fd.byteCount;
-            oCmdPkt.command = (byte)CmdPrgmr.Command.READ_FLASH;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_READ_DATA;
 
             oCmdPkt.data[0] = (byte)startAddr;
             oCmdPkt.data[1] = (byte)(startAddr >> 8);
@@ -329,7 +329,7 @@ namespace VelvoDex
             CmdPkt oCmdPkt = new CmdPkt();
             RspPkt oRspPkt = null;
 
-            oCmdPkt.command = (byte)CmdPrgmr.Command.REMOTE_CONTROL;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_REMOTE_STATE;
 
             oCmdPkt.data[0] = state;    // remote control state
 
@@ -348,7 +348,7 @@ namespace VelvoDex
             int stopCode, BusyCycles = 5;
             int delay = 200;
 
-            SetGetRemote((byte)CmdPrgmr.RemoteControl.RUN);
+            SetGetRemote((byte)CmdPrgmr.RemoteState.REMOTE_STATE_RESET_DISABLE);
             System.Threading.Thread.Sleep(50);
 
             do
@@ -370,7 +370,7 @@ namespace VelvoDex
                 }
             } while (delay-- > 0);
 
-            SetGetRemote((byte)ProgrammerCodes.STOP);
+            SetGetRemote((byte)CmdPrgmr.RemoteState.REMOTE_STATE_RESET_ENABLE);
             if (stopCode == (int)StopCodes.CMD_COMPLETE)
             {
                 return ( (int)StopCodes.SUCCESS );
@@ -412,7 +412,7 @@ namespace VelvoDex
             LdrCmd oLdrCmd = new LdrCmd();
 
             oLdrCmd.Reset();
-            oLdrCmd.ldrCmd = htons((ushort)LdrCmd.Command.GET_SERIAL_NO);
+            oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_SN);
             byte[] data = oLdrCmd.Encode(KeyConstants.HARDWARE_KEY);
 
             if ((stopCode = EraseFlashBlock(0, 0)) == (int)StopCodes.SUCCESS)
@@ -428,7 +428,7 @@ namespace VelvoDex
             int stopCode;
             CmdPkt oCmdPkt = new CmdPkt();
             RspPkt oRspPkt = null;
-            oCmdPkt.command = (byte)CmdPrgmr.Command.WRITE_FLASH;
+            oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_WRITE_DATA;
             oCmdPkt.data[0] = (byte)address;
             oCmdPkt.data[1] = (byte)(address >> 8);
             oCmdPkt.data[2] = (byte)(address >> 16);
@@ -483,14 +483,14 @@ namespace VelvoDex
 
             LdrRsp oLdrRsp = new LdrRsp();
             oLdrRsp.Decode(rspData);
-            if (oLdrRsp.magic != KeyConstants.Magic_Number)
+            if (oLdrRsp.magic != LdrRsp.LDR_CMD_MAGIC)
             {
                 SendMsg.PCSendMsg(_processId, "ERROR", null, "getLoaderResponse() did not find Loader Magic Number");
                 return (-1);
             }
 
             SaveLastResponse(rspData);
-            if (oLdrRsp.status != (uint)EmbeddedLdrStatus.SUCCESS)
+            if (oLdrRsp.status != (uint)CmdPrgmr.LdrStatus.LDR_NO_ERROR)
             {
                 SendMsg.PCSendMsg(_processId, "ERROR", null, "getLoaderResponse() Loader returned error");
                 return (-1);
@@ -505,7 +505,7 @@ namespace VelvoDex
             LdrCmd oLdrCmd = new LdrCmd();
             byte[] bytes;
             byte[] test = new byte[16];
-            oLdrCmd.ldrCmd = htons((ushort)LdrCmd.Command.GET_SERIAL_NO);
+            oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_SN);
             if (challenge != 0)
             {
                 oLdrCmd.dataOffset = htons((ushort)LdrCmd.Size());
@@ -570,7 +570,7 @@ namespace VelvoDex
 
             byte[] data = new byte[3 + test.Length];
 
-            oLdrCmd.ldrCmd = htons((ushort)LdrCmd.Command.READ_DEVICE_MEMORY);
+            oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_MEM);
             oLdrCmd.dataOffset = htons((ushort)LdrCmd.Size());
             oLdrCmd.dataCount = htons((ushort)(data.Length));
 
@@ -630,7 +630,7 @@ namespace VelvoDex
             int stopCode;
             LdrCmd oLdrCmd = new LdrCmd();
 
-            oLdrCmd.ldrCmd = htons((ushort)LdrCmd.Command.GET_VERSION);
+            oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_GET_VER);
 
             byte[] ldrCmdData = oLdrCmd.Encode(KeyConstants.HARDWARE_KEY);
 
@@ -665,7 +665,7 @@ namespace VelvoDex
             int stopCode;
             LdrCmd oLdrCmd = new LdrCmd();
 
-            oLdrCmd.ldrCmd = htons((ushort)LdrCmd.Command.CALC_CRC);
+            oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_GET_CRC);
 
             byte[] ldrCmdData = oLdrCmd.Encode(KeyConstants.HARDWARE_KEY);
 
@@ -774,9 +774,9 @@ namespace VelvoDex
             CmdPkt oCmdPkt = new CmdPkt();
             RspPkt oRspPkt = new RspPkt();
 
-            oCmdPkt.command = (byte)(CmdPrgmr.Command.UNLOCK_FLASH);
+            oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_UNLOCK_FLASH);
 
-            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)EmbeddedLdrStatus.SUCCESS)
+            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.LdrStatus.LDR_NO_ERROR)
             {
                 sendSpinStatus("Flash Unlocked successfully");
                 return ((int)StopCodes.SUCCESS);
@@ -791,9 +791,9 @@ namespace VelvoDex
             CmdPkt oCmdPkt = new CmdPkt();
             RspPkt oRspPkt = new RspPkt();
 
-            oCmdPkt.command = (byte)(CmdPrgmr.Command.LOCK_FLASH);
+            oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_LOCK_FLASH);
 
-            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)EmbeddedLdrStatus.SUCCESS)
+            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.LdrStatus.LDR_NO_ERROR)
             {
                 sendSpinStatus("Flash Locked successfully");
                 return ((int)StopCodes.SUCCESS);
