@@ -31,9 +31,118 @@ namespace VelvoDex
        
         static utils oUtils = null;
         
+        /// <summary>
+        /// Runs one of the commands usage() lists: args[0] is the display id, args[1] the command
+        /// and args[2] the file to program. Results go out through SendMsg.
+        /// </summary>
         public static int ProcessCommand(String[] args, object[] obj)
         {
-            return 0;
+            int ret;
+            string errorMsg = "";
+            string ldrVer, hdrCRC, codeCRC, serialno;
+            MemoryStream image = null;
+
+            if (args == null || args.Length < 2 || !Int32.TryParse(args[0], out processId)
+                || ((args[1] == "11" || args[1] == "12") && args.Length < 3))
+            {
+                usage(AppDomain.CurrentDomain.FriendlyName);
+                return -1;
+            }
+            if (args.Length > 2)
+            {
+                try
+                {
+                    image = new MemoryStream(File.ReadAllBytes(args[2]));
+                }
+                catch (IOException e)
+                {
+                    SendMsg.PCSendMsg(processId, "ERROR", null, "Unable to read '{0}'", e.Message);
+                    return -1;
+                }
+            }
+            switch (args[1])
+            {
+                case "00":
+                    if ((ret = GetDeviceLoaderVersion(usbUtils.MY_VID, usbUtils.MY_PID, out ldrVer, out errorMsg)) == (int)StopCodes.SUCCESS)
+                    {
+                        SendMsg.PCSendMsg(processId, "LoaderVersion", null, ldrVer);
+                        if ((ret = GetDeviceAppCRCs(usbUtils.MY_VID, usbUtils.MY_PID, out hdrCRC, out codeCRC, out errorMsg)) == (int)StopCodes.SUCCESS)
+                        {
+                            SendMsg.PCSendMsg(processId, "HeaderCRC", null, hdrCRC);
+                            SendMsg.PCSendMsg(processId, "CodeCRC", null, codeCRC);
+                        }
+                    }
+                    break;
+                case "10":
+                    if ((ret = GetDeviceSerialNumber(usbUtils.MY_VID, usbUtils.MY_PID, 1, out serialno, out errorMsg)) == (int)StopCodes.SUCCESS)
+                    {
+                        SendMsg.PCSendMsg(processId, "SerialNo", null, serialno);
+                    }
+                    break;
+                case "11":
+                    ret = ProgramV4Remote(usbUtils.MY_VID, usbUtils.MY_PID, ref image, out errorMsg);
+                    break;
+                case "12":
+                    ret = ProgramDataSet(usbUtils.MY_VID, usbUtils.MY_PID, ref image, out errorMsg);
+                    break;
+                default:
+                    usage(AppDomain.CurrentDomain.FriendlyName);
+                    return -1;
+            }
+            if (errorMsg != "")
+            {
+                SendMsg.PCSendMsg(processId, "ERROR", null, errorMsg);
+                if (ret == (int)StopCodes.SUCCESS)
+                {
+                    ret = -1;
+                }
+            }
+            return ret;
+        }
+        /// <summary>
+        /// Writes the data image alone with ProgramData, which then resets the remote.
+        /// </summary>
+        static int ProgramDataSet(uint my_VID, uint my_PID, ref MemoryStream appdata, out string errorMsg)
+        {
+            FlashFile.FlashData fd = null;
+            int ret = 0;
+            errorMsg = "";
+            oUtils = new utils();
+            try
+            {
+                if ((ret = oUtils.usbConnect(my_VID, my_PID)) != 0)
+                {
+                    errorMsg = "USB port connection failed";
+                    return ret;
+                }
+                fd = GetFile(ref appdata);
+                if (fd == null)
+                {
+                    errorMsg = "Parsing flash file failed";
+                }
+                else
+                {
+                    oUtils.EnableFlash();
+                    oUtils.UnlockFlash();
+                    ret = ProgramData(ref fd);
+                }
+            }
+            catch (Exception e)
+            {
+                UpdateProgressText(e.Message);
+                ret = -1; // Something went very very wrong
+            }
+            finally
+            {
+                if (oUtils.IsConnected == true)
+                {
+                    oUtils.LockFlash();
+                    oUtils.DisableFlash();
+                    oUtils.Close();
+                    oUtils = null;
+                }
+            }
+            return ret;
         }
         /// <summary>
         /// Programs the code image and then the data image. Data is written only if the code step
@@ -66,9 +175,7 @@ namespace VelvoDex
                     // reverses this by locking then disabling.
                     oUtils.EnableFlash();
                     oUtils.UnlockFlash();
-                    // Called directly rather than through ResetProgressBar, so a null
-                    // mProgressBarReset throws here, and the empty catch below swallows it.
-                    mProgressBarReset();
+                    ResetProgressBar();
 
                     if (ProgramCode(ref fd[0]) < 0)
                     {
@@ -129,7 +236,7 @@ namespace VelvoDex
                 {
                     oUtils.EnableFlash();
                     oUtils.UnlockFlash();
-                    mProgressBarReset();
+                    ResetProgressBar();
                     if (ProgramCode(ref fd) < 0)
                     {
                         errorMsg = "Flashing image failed";
@@ -179,7 +286,7 @@ namespace VelvoDex
                 {
                     oUtils.EnableFlash();
                     oUtils.UnlockFlash();
-                    mProgressBarReset();
+                    ResetProgressBar();
                     if (ProgramLoader(ref fd) < 0)
                     {
                         errorMsg = "Flashing image failed";
@@ -626,9 +733,7 @@ namespace VelvoDex
             }
             finally
             {
-                // Both the start and end progress texts for CRCs here say LoaderVersion in the
-                // finish message.
-                UpdateProgressText("Getting Device LoaderVersion >>" + errorMsg);
+                UpdateProgressText("Getting Device AppCRCs >>" + errorMsg);
                 if (oUtils.IsConnected == true)
                 {
                     oUtils.LockFlash();

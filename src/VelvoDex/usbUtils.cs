@@ -5,8 +5,8 @@ namespace VelvoDex
 {
     class usbUtils
     {
-        private const UInt32 MY_VID = 0x20F2;
-        private const UInt32 MY_PID = 0xC0DE;
+        internal const UInt32 MY_VID = 0x20F2;
+        internal const UInt32 MY_PID = 0xC0DE;
         private const UInt32 USB_PKT_EP_NUM = 1;
         private const UInt32 USB_CMD_PKT_EP = (0x00 + USB_PKT_EP_NUM);
         private const UInt32 USB_RSP_PKT_EP = (0x80 + USB_PKT_EP_NUM);

@@ -9,7 +9,7 @@ namespace VelvoDex
     {
         byte[] rspbuffer = new byte[1024];
         Int32 spinCount;
-        Int32 _processId;
+        Int32 _processId = Program.processId;
         internal Int32 ProcessId { get { return _processId; } set { _processId = value; } }
 
         internal int EnableFlash()

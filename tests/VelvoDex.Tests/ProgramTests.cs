@@ -17,12 +17,12 @@ namespace VelvoDex.Tests
         public ProgramTests()
         {
             Environment.SetEnvironmentVariable("LIBUSB_NET0_STATE", statePath);
-            Program.mProgressBarReset = () => { };
         }
 
         public void Dispose()
         {
             File.Delete(statePath);
+            File.Delete(statePath + ".s19");
         }
 
         static ushort Swap(int x)
@@ -64,9 +64,15 @@ namespace VelvoDex.Tests
             return data;
         }
 
+        // The host leaves every progress callback null.
         [Fact]
         public void ProgramV4Remote_InstallsTheCodeWhoseCrcsGetDeviceAppCRCsReports()
         {
+            Program.mUpdateProgressBar = null;
+            Program.mProgressBarDone = null;
+            Program.mSetProgressBarMax = null;
+            Program.mProgressBarReset = null;
+            Program.mUpdateProgressText = null;
             LdrCmd header;
             MemoryStream image = SRecords(0, AppImage(out header));
             string errorMsg, hdrCRC, codeCRC;
@@ -138,6 +144,76 @@ namespace VelvoDex.Tests
 
             Assert.Equal(0, Program.GetDeviceLoaderVersion(VID, PID, out ldrVer, out errorMsg));
             Assert.Equal("0104", ldrVer);
+        }
+
+        string Run(out int ret, params string[] args)
+        {
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                ret = Program.ProcessCommand(args, null);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        string ImageFile(uint address, byte[] bytes)
+        {
+            string path = statePath + ".s19";
+            File.WriteAllBytes(path, SRecords(address, bytes).ToArray());
+            return path;
+        }
+
+        [Fact]
+        public void ProcessCommand10_SendsTheSerialNumberUnderTheDisplayId()
+        {
+            int ret;
+            string output = Run(out ret, "5", "10");
+
+            Assert.Equal(0, ret);
+            Assert.Contains("<SerialNo>5|5644580001234567</SerialNo>", output);
+            Assert.Contains("<STATUS>5|Programming Data Flash</STATUS>", output);
+        }
+
+        [Fact]
+        public void ProcessCommand11Then00_ShowsTheCodeCrcOfTheProgrammedImage()
+        {
+            LdrCmd header;
+            int ret;
+            Run(out ret, "0", "11", ImageFile(0, AppImage(out header)));
+            Assert.Equal(0, ret);
+
+            string output = Run(out ret, "0", "00");
+            Assert.Equal(0, ret);
+            Assert.Contains("<LoaderVersion>0|0104</LoaderVersion>", output);
+            Assert.Contains("<CodeCRC>0|" + crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, Code, (uint)Code.Length).ToString("X4") + "</CodeCRC>", output);
+        }
+
+        [Fact]
+        public void ProcessCommand12_WritesTheDataSet()
+        {
+            byte[] data = Encoding.ASCII.GetBytes("a data set");
+            int ret;
+            Run(out ret, "0", "12", ImageFile(0x10000, data));
+
+            Assert.Equal(0, ret);
+            Assert.Equal(Hex(data), ReadFlash(0x10000, (uint)data.Length));
+        }
+
+        [Fact]
+        public void ProcessCommand_PrintsUsageForMissingOrUnknownCommands()
+        {
+            int ret;
+            Assert.Contains("Usage:", Run(out ret));
+            Assert.NotEqual(0, ret);
+
+            Assert.Contains("Usage:", Run(out ret, "0", "99"));
+            Assert.NotEqual(0, ret);
         }
 
         [Fact]
