@@ -48,7 +48,7 @@ namespace VelvoDex
                 usage(AppDomain.CurrentDomain.FriendlyName);
                 return -1;
             }
-            if (args.Length > 2)
+            if (args[1] == "11" || args[1] == "12")
             {
                 try
                 {
