@@ -360,7 +360,8 @@ namespace SELSARIA{
         /// Reads one native usb_devices entry field by field from a byte copy, so the managed
         /// struct layout and padding never decide where a field starts. The order must match the
         /// native struct: 32 serial bytes, a 4-byte length, LIBUSB_PATH_MAX filename bytes, inUse,
-        /// devnum, then a 4-byte interface. That is 32+4+512+1+1+4 = 554 bytes read.
+        /// devnum, 2 bytes of alignment padding, then a 4-byte interface. That is 32+4+512+1+1+2+4
+        /// = 556 bytes read.
         /// </summary>
         private static unsafe usb_devices Parse(IntPtr pusb_device_list)
         {
@@ -369,8 +370,8 @@ namespace SELSARIA{
             usb_devices usb_device = new usb_devices();
             //adjust for struct padding in C#
             byte[] buffer = new byte[Marshal.SizeOf(usb_device)];
-            // Copies Marshal.SizeOf(usb_device) bytes, which can be larger than the 554 bytes
-            // walked below because of padding, so the read stays inside the copied buffer.
+            // Copies Marshal.SizeOf(usb_device) bytes, the 556 bytes walked below, so the read
+            // stays inside the copied buffer.
             Marshal.Copy(usb_device_ptr, buffer, 0, Marshal.SizeOf(usb_device));
 
             fixed (byte* buffer_ = &buffer[0])
@@ -394,6 +395,7 @@ namespace SELSARIA{
                 }
                 usb_device.inUse = *ptr++;
                 usb_device.devnum = *ptr++;
+                ptr += 2; // alignment padding before the 4-byte interface
                 // Convert.ToUInt32 throws OverflowException if the native value has its top bit
                 // set and so reads back as a negative int.
                 usb_device.devinterface = Convert.ToUInt32(Marshal.ReadInt32((IntPtr)ptr));

@@ -94,17 +94,20 @@ namespace SELSARIA
             return message.Length;
         }
         /// <summary>
-        /// Writes to the raw file handle, bypassing the writer. Anything buffered in the writer is
-        /// already flushed, because Log flushes after every write.
+        /// Writes to the raw file handle, bypassing the writer but under its lock. Anything
+        /// buffered in the writer is already flushed, because Log flushes after every write.
         /// </summary>
         public static int LogBinary(byte[] message)
         {
             try
             {
-                if (m_logFileHandle != null)
+                if (m_LogStreamWriter != null)
                 {
-                    m_logFileHandle.Write(message, 0, message.Length);
-                    m_logFileHandle.Flush();
+                    lock (m_LogStreamWriter)
+                    {
+                        m_logFileHandle.Write(message, 0, message.Length);
+                        m_logFileHandle.Flush();
+                    }
                 }
             }
             catch (System.IO.IOException e)

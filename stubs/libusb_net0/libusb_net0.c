@@ -18,8 +18,8 @@
 #define MY_PID 0xC0DE
 #define DEV_NUM 1
 #define DEV_FILE "/dev/bus/usb/001/001"
+#define DEV_INTERFACE 1
 #define PATH_MAX_LEN 512
-#define ENTRY_SIZE 556                  /* Marshal.SizeOf(usb_devices) */
 
 #define FLASH_SIZE 0x400000
 #define MEM_SIZE 0x10000
@@ -41,6 +41,14 @@ enum { LDR_NO_ERROR = 0, LDR_BAD_CMD = -1, LDR_BAD_PARAM = -2, LDR_BAD_CRC = -3 
 static const uint8_t REMOTE_SERIAL[] = { 0x56, 0x44, 0x58, 0x00, 0x01, 0x23, 0x45, 0x67 };
 
 struct serial_string { uint8_t serialno[32]; int32_t length; };
+struct usb_devices
+{
+    struct serial_string serial;
+    uint8_t filename[PATH_MAX_LEN];
+    uint8_t inUse;
+    uint8_t devnum;
+    uint32_t devinterface;              /* after two bytes of alignment padding */
+};
 struct usb_claim_device_info
 {
     struct serial_string serial;
@@ -281,14 +289,12 @@ void *usbGetDevices(uint32_t vid, uint32_t pid, int *deviceCount)
     {
         return NULL;
     }
-    uint8_t *entry = calloc(1, ENTRY_SIZE);
-    int32_t serialLength = 8;
-    uint32_t devinterface = 0;
-    memcpy(entry, "VDX00001", serialLength);
-    memcpy(entry + 32, &serialLength, 4);
-    strcpy((char *)entry + 36, DEV_FILE);
-    entry[36 + PATH_MAX_LEN + 1] = DEV_NUM;
-    memcpy(entry + 36 + PATH_MAX_LEN + 2, &devinterface, 4);
+    struct usb_devices *entry = calloc(1, sizeof(struct usb_devices));
+    entry->serial.length = 8;
+    memcpy(entry->serial.serialno, "VDX00001", entry->serial.length);
+    strcpy((char *)entry->filename, DEV_FILE);
+    entry->devnum = DEV_NUM;
+    entry->devinterface = DEV_INTERFACE;
     *deviceCount = 1;
     return entry;
 }

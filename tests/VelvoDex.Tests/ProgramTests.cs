@@ -146,6 +146,15 @@ namespace VelvoDex.Tests
             Assert.Equal("0104", ldrVer);
         }
 
+        // The driver's entry has two bytes of alignment padding before its 4-byte interface.
+        [Fact]
+        public void EnumerateDevices_ReadsTheInterfaceOfTheProgrammer()
+        {
+            SELSARIA.LibUsb_net.USB_DEVICE_COLLECTION devices = SELSARIA.LibUsb_net.EnumerateDevices(VID, PID);
+
+            Assert.Equal(1, devices.Device[0].DeviceInterface);
+        }
+
         string Run(out int ret, params string[] args)
         {
             StringWriter output = new StringWriter();
