@@ -145,7 +145,7 @@ namespace VelvoDex
                         }
                         //
                         // test to see if the end address exceeds the flash size.
-                        if (maxEndAddress >= FLASH_SIZE)
+                        if (maxEndAddress > FLASH_SIZE)
                         {
                             return (null);
                         }

@@ -147,7 +147,7 @@ namespace VelvoDex
         /// <summary>
         /// Programs the code image and then the data image. Data is written only if the code step
         /// succeeded. Returns the connection error code or the data step result; a failed code step
-        /// leaves ret at 0 and reports only through errorMsg.
+        /// leaves ret at 0 and reports only through errorMsg. An exception gives -1 and its message.
         /// </summary>
         public static int ProgramRemote(uint my_VID, uint my_PID, ref MemoryStream appcode, ref MemoryStream appdata, out string errorMsg)
         {
@@ -193,7 +193,8 @@ namespace VelvoDex
             }
             catch (Exception e)
             {
-
+                errorMsg = e.Message;
+                ret = -1; // Something went very very wrong
             }
             finally 
             {
@@ -212,7 +213,8 @@ namespace VelvoDex
         }
         /// <summary>
         /// Writes a single image with ProgramCode. The return value is 0 after a successful
-        /// connect, even when flashing fails, so callers must check errorMsg.
+        /// connect, even when flashing fails, so callers must check errorMsg. An exception gives
+        /// -1 and its message.
         /// </summary>
         public static int ProgramV4Remote(uint my_VID, uint my_PID, ref MemoryStream appImage, out string errorMsg)
         {
@@ -245,7 +247,8 @@ namespace VelvoDex
             }
             catch (Exception e)
             {
-
+                errorMsg = e.Message;
+                ret = -1; // Something went very very wrong
             }
             finally
             {
@@ -295,7 +298,8 @@ namespace VelvoDex
             }
             catch (Exception e)
             {
-
+                errorMsg = e.Message;
+                ret = -1; // Something went very very wrong
             }
             finally
             {
@@ -819,8 +823,8 @@ namespace VelvoDex
             return ret;
         }
         /// <summary>
-        /// The result of ProgramFlash is ignored, so this always returns 0. The remote is then
-        /// reset and killed.
+        /// Returns the failure of ProgramFlash; after a good write the remote is reset and killed,
+        /// and 0 is returned.
         /// </summary>
         static int ProgramData(ref FlashFile.FlashData fd)
         {
@@ -829,7 +833,12 @@ namespace VelvoDex
             int progBarCount = (int)(fd.byteCount+MAX_FLASH_WRITE-1) / MAX_FLASH_WRITE;
             SetProgressBarMaximumValue(progBarCount + 3);
 
-            ProgramFlash(ref fd);
+            int ret = ProgramFlash(ref fd);
+            if (ret < 0)
+            {
+                SendMsg.PCSendMsg(processId, "ERROR", null, "Error occurred while programming flash");
+                return ret;
+            }
 
 
             //Reset the Remote Device
@@ -858,7 +867,7 @@ namespace VelvoDex
             if (ret != 0)
             {
                 SendMsg.PCSendMsg(processId, "ERROR", null, "Error Erasing Data Flash");
-                return ret;
+                return -1;
             }
 
             UpdateProgressText("Programming flash");

@@ -116,6 +116,7 @@ namespace VelvoDex
         internal void Close()
         {
             LibUsb_net.Close(usbHandle, 0);
+            _connected = false;
         }
     }
 }

@@ -162,7 +162,7 @@ namespace VelvoDex
                     break;
 
                 startAddress += (UInt32)eraseCount;
-                eraseCount = count - startAddress;
+                eraseCount = (Int64)count - startAddress;
             }
             return stopCode;
         }
@@ -205,8 +205,8 @@ namespace VelvoDex
                 {
                     return (stopCode);
                 }
-                address += 0x1000;
-                erase_bytes -= 0x1000;
+                erase_bytes -= 0x1000 - (address & 0xFFF);
+                address += 0x1000 - (address & 0xFFF);
             }
 
             while (erase_bytes > 0)
@@ -217,8 +217,8 @@ namespace VelvoDex
                 {
                     return (stopCode);
                 }
-                address += 0x10000;
-                erase_bytes -= 0x10000;
+                erase_bytes -= 0x10000 - (address & 0xFFFF);
+                address += 0x10000 - (address & 0xFFFF);
             }
             return stopCode;
         }
@@ -436,9 +436,9 @@ namespace VelvoDex
             oCmdPkt.data[3] = (byte)length;
             oCmdPkt.data[4] = (byte)(length >> 8);
 
-            int cc;
+            int cc, retry = 2;
 
-            while (true)
+            while (retry-- > 0)
             {
                 if ((stopCode = sendCmdPkt(oCmdPkt)) != (int)StopCodes.SUCCESS)
                 {
@@ -772,7 +772,7 @@ namespace VelvoDex
         internal Int32 UnlockFlash()
         {
             CmdPkt oCmdPkt = new CmdPkt();
-            RspPkt oRspPkt = new RspPkt();
+            RspPkt oRspPkt = null;
 
             oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_UNLOCK_FLASH);
 
@@ -780,6 +780,11 @@ namespace VelvoDex
             {
                 sendSpinStatus("Flash Unlocked successfully");
                 return ((int)StopCodes.SUCCESS);
+            }
+            if (oRspPkt == null)
+            {
+                sendSpinStatus("Flash Unlocked failed");
+                return (-1);
             }
 
             sendSpinStatus("Flash Unlocked failed with error code " + oRspPkt.data[0].ToString());
@@ -789,7 +794,7 @@ namespace VelvoDex
         internal Int32 LockFlash()
         {
             CmdPkt oCmdPkt = new CmdPkt();
-            RspPkt oRspPkt = new RspPkt();
+            RspPkt oRspPkt = null;
 
             oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_LOCK_FLASH);
 
@@ -797,6 +802,11 @@ namespace VelvoDex
             {
                 sendSpinStatus("Flash Locked successfully");
                 return ((int)StopCodes.SUCCESS);
+            }
+            if (oRspPkt == null)
+            {
+                sendSpinStatus("Flash Locked failed");
+                return (-1);
             }
             sendSpinStatus("Flash Locked failed with error code " + oRspPkt.data[0].ToString());
             return (oRspPkt.data[0]);
@@ -825,7 +835,7 @@ namespace VelvoDex
         {
             SendMsg.PCSendMsg(_processId, "STATUS", "DISPLAY",
                 String.Format("Status= {0} {1}", msg, "|/-\\"[spinCount]));
-            if (++spinCount >= 3)
+            if (++spinCount >= 4)
             {
                 spinCount = 0;
             }

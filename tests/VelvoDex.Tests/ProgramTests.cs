@@ -11,6 +11,8 @@ namespace VelvoDex.Tests
     public class ProgramTests : IDisposable
     {
         internal const uint VID = 0x20F2, PID = 0xC0DE;
+        // An S-record line cut short inside its data.
+        const string Truncated = "S1130000285F\n";
         internal static readonly byte[] Code = Enumerable.Range(0, 60).Select(i => (byte)(i * 3 + 1)).ToArray();
         readonly string statePath = Path.Combine(Path.GetTempPath(), "libusb_net0-" + Guid.NewGuid() + ".state");
 
@@ -83,6 +85,10 @@ namespace VelvoDex.Tests
             Assert.Equal(0, Program.GetDeviceAppCRCs(VID, PID, out hdrCRC, out codeCRC, out errorMsg));
             Assert.Equal(header.crc.ToString("X4"), hdrCRC);
             Assert.Equal(crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, Code, (uint)Code.Length).ToString("X4"), codeCRC);
+
+            MemoryStream truncated = new MemoryStream(Encoding.ASCII.GetBytes(Truncated));
+            Assert.NotEqual(0, Program.ProgramV4Remote(VID, PID, ref truncated, out errorMsg));
+            Assert.NotEqual("", errorMsg);
         }
 
         [Fact]
@@ -97,6 +103,10 @@ namespace VelvoDex.Tests
 
             Assert.Equal(0, Program.ReadDeviceMemory(VID, PID, 12, (ushort)Code.Length, out memory, out errorMsg));
             Assert.Equal(Hex(Code), memory);
+
+            MemoryStream truncated = new MemoryStream(Encoding.ASCII.GetBytes(Truncated));
+            Assert.NotEqual(0, Program.ProgramV4Loader(VID, PID, ref truncated, out errorMsg));
+            Assert.NotEqual("", errorMsg);
         }
 
         [Fact]
@@ -113,6 +123,11 @@ namespace VelvoDex.Tests
 
             Assert.Equal(Hex(data), ReadFlash(0x20010, (uint)data.Length));
             Assert.StartsWith("6B505247" + "0000", ReadFlash(0, 6));
+
+            MemoryStream truncated = new MemoryStream(Encoding.ASCII.GetBytes(Truncated));
+            dataImage = SRecords(0x20010, data);
+            Assert.NotEqual(0, Program.ProgramRemote(VID, PID, ref truncated, ref dataImage, out errorMsg));
+            Assert.NotEqual("", errorMsg);
         }
 
         [Fact]
@@ -135,6 +150,13 @@ namespace VelvoDex.Tests
 
             Assert.Equal(0, Program.EraseDataFlashMemory(VID, PID, 0, 72, out errorMsg));
             Assert.Equal(new string('F', 144), ReadFlash(0, 72));
+
+            // A count that is not a whole number of 4K blocks.
+            utils oUtils = new utils();
+            Assert.Equal(0, oUtils.usbConnect(VID, PID));
+            int ret = oUtils.EraseFlashFromZero(0x1800);
+            oUtils.Close();
+            Assert.Equal(0, ret);
         }
 
         [Fact]
@@ -212,6 +234,12 @@ namespace VelvoDex.Tests
 
             Assert.Equal(0, ret);
             Assert.Equal(Hex(data), ReadFlash(0x10000, (uint)data.Length));
+
+            // A later set that starts in the block before and runs over the first one.
+            byte[] across = Encoding.ASCII.GetBytes("sixteen bytes ok");
+            Run(out ret, "0", "12", ImageFile(0xFFF8, across));
+            Assert.Equal(0, ret);
+            Assert.Equal(Hex(across), ReadFlash(0xFFF8, (uint)across.Length));
         }
 
         [Fact]
