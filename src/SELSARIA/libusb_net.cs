@@ -1,10 +1,5 @@
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using System.Diagnostics.Contracts;
-using VelvoDex;
-using System.Text;
 
 namespace SELSARIA{
     /// <summary>

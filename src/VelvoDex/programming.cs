@@ -1,11 +1,4 @@
 using System;
-using System.Linq;
-using System.Drawing;
-using System.IO.Ports;
-using System.Diagnostics.Contracts;
-using System.Windows.Threading;
-using SELSARIA;
-using System.Runtime.Serialization.Formatters.Binary;
 
 namespace VelvoDex
 {

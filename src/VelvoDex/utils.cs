@@ -1,6 +1,4 @@
 using System;
-using System.Text;
-using System.IO.Ports;
 using System.Security.Cryptography;
 
 namespace VelvoDex
