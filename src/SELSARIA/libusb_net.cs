@@ -216,7 +216,7 @@ namespace SELSARIA{
                     // not a copy.
                     ref var ind = ref collection.Device[i];
 
-                    ind.InUse = dev.inUse == 0 ? false : true;
+                    ind.InUse = dev.inUse != 0;
 
                     ind.SerialNumber = new byte[0];
 
@@ -358,10 +358,9 @@ namespace SELSARIA{
         /// devnum, 2 bytes of alignment padding, then a 4-byte interface. That is 32+4+512+1+1+2+4
         /// = 556 bytes read.
         /// </summary>
-        private static unsafe usb_devices Parse(IntPtr pusb_device_list)
+        private static unsafe usb_devices Parse(IntPtr usb_device_ptr)
         {
 
-            IntPtr usb_device_ptr = (IntPtr)pusb_device_list;
             usb_devices usb_device = new usb_devices();
             //adjust for struct padding in C#
             byte[] buffer = new byte[Marshal.SizeOf(usb_device)];

@@ -27,7 +27,7 @@ namespace SELSARIA
                 m_logFileHandle = System.IO.File.Open(filename, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read);
                 m_LogStreamWriter = new System.IO.StreamWriter(m_logFileHandle);
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 throw;
             }
@@ -44,7 +44,7 @@ namespace SELSARIA
                 message = String.Format(message, args);
                 return Log(message);
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 return 0;
             }
@@ -56,7 +56,7 @@ namespace SELSARIA
                 message = String.Format(message, args);
                 return Log(message);
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 return 0;
             }
@@ -84,7 +84,7 @@ namespace SELSARIA
                         }
                 }
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 return 0;
             }
@@ -108,7 +108,7 @@ namespace SELSARIA
                     }
                 }
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 return 0;
             }

@@ -82,7 +82,6 @@ namespace VelvoDex
             while (!eof)
             {
                 // read cycle
-                UInt32 lineCount = 0;
                 string str = flashFile.ReadLine();
                 if (str == null)
                 {
@@ -93,9 +92,8 @@ namespace VelvoDex
                     Int32 kk = str.IndexOf('S');
                     if (kk >= 0)
                     {
-                        lineCount++;
                         UInt32 chksum = 0;
-                        UInt32 ii, i, inchar, srec_addr, srec_len;
+                        UInt32 ii, i, inchar, srec_addr;
                         kk++;
                         inchar = (byte)str[kk++];
                         switch (inchar)
@@ -153,7 +151,7 @@ namespace VelvoDex
                         chksum = (UInt32)calcChecksum((Int32)chksum, ref write_buffer, 4);
                         while (ii-- > 0)
                         {
-                            inchar = (UInt32)strntoul(str, ref kk, 2);
+                            inchar = strntoul(str, ref kk, 2);
                             chksum += (byte)inchar;
                             fd.flashBuffer[srec_addr++] = (byte)inchar;
                         }

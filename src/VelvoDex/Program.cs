@@ -951,7 +951,7 @@ namespace VelvoDex
         private static int ProgFlash(ref FlashFile.FlashData fd)
         {
             uint address;
-            uint byteCount, size;
+            uint byteCount;
             ushort chunk;
             int spinCount = 0;
 

@@ -35,7 +35,6 @@ namespace VelvoDex
                 outputMsg += string.Format("<{0}=", tag);
                 for (Int32 i = 0; i < count; i++)
                 {
-                    string hexOut = BitConverter.ToString(data);
                     outputMsg += string.Format("{0:x2}", data[i]);
                 }
                 outputMsg += " \\>";

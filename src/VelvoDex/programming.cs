@@ -83,12 +83,9 @@ namespace VelvoDex
             magic = BitConverter.ToUInt32(data, 0);
             status = BitConverter.ToUInt16(data, 4);
             dataOffset = BitConverter.ToUInt16(data, 6);
-            headerCrc = dataOffset;
-            // headerCrc and ldrVersion keep the raw offset word, and ldrVersion is a byte-swapped
-            // copy. All of these are overwritten below.
-            ldrVersion = (UInt16)(dataOffset >> 8 | dataOffset << 8);
             dataCount = BitConverter.ToUInt16(data, 8);
             crc = BitConverter.ToUInt16(data, 10);
+            // headerCrc keeps the unswapped offset word.
             headerCrc = dataOffset;
             // The offset is stored big-endian, so the bytes are swapped. For example, raw 0x0C00
             // becomes 12.
@@ -99,7 +96,7 @@ namespace VelvoDex
             dataCount = (UInt16)((dataCount << 8) | ((dataCount >> 8) & 0xff));
 
             // Byte-swaps the CRC. For example, 0x3412 becomes 0x1234.
-            crc = (UInt16)((((UInt16)(crc << 8)) & 0xFF00) | ((crc >> 8) & 0xff));
+            crc = (UInt16)(((crc << 8) & 0xFF00) | ((crc >> 8) & 0xff));
             // The payload is copied only when the offset is nonzero and offset plus count fits in
             // the buffer. Otherwise rspdata keeps its previous value.
             if (dataOffset > 0 && ((dataOffset + dataCount) <= data.Length))
