@@ -1019,9 +1019,9 @@ namespace VelvoDex
                 }
                 else
                 {
-                    // Succeeds only when a response packet arrives with zero status and a zero
-                    // first data byte.
-                    if ((oUtils.GetRspPkt(out rsp) == 0) && (rsp.status == 0) && (rsp.data[0] == 0))
+                    // Succeeds only when a response packet arrives with a complete status and no
+                    // error code.
+                    if ((oUtils.GetRspPkt(out rsp) == 0) && (rsp.status == (byte)CmdPrgmr.StatusCodes.STATUS_COMPLETE) && (rsp.data[0] == (byte)CmdPrgmr.ErrorCodes.ERR_NONE))
                     {
                         return 0;
                     }

@@ -10,9 +10,9 @@ namespace VelvoDex
     
     class CmdPkt
     {
-        byte sof = 0x01;
+        byte sof = CmdPrgmr.SOF;
         internal byte command;
-        internal byte[] data = new byte[64];
+        internal byte[] data = new byte[BufferSize];
         internal static int BufferSize
         {
             get { return 64; }

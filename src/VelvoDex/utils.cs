@@ -44,7 +44,7 @@ namespace VelvoDex
 
             oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_DISABLE_FLASH;
 
-            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)0)
+            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_COMPLETE)
             {
                 if (oRspPkt != null)
                 {
@@ -352,7 +352,7 @@ namespace VelvoDex
             do
             {
                 System.Threading.Thread.Sleep(50);
-                stopCode = SetGetRemote(0xff);
+                stopCode = SetGetRemote((byte)CmdPrgmr.RemoteState.REMOTE_STATE_REPORT);
 
                 if (stopCode == (int)StopCodes.USER_CALL_BACK)
                 {
@@ -413,7 +413,7 @@ namespace VelvoDex
             oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_SN);
             byte[] data = oLdrCmd.Encode(KeyConstants.HARDWARE_KEY);
 
-            if ((stopCode = EraseFlashBlock(0, 0)) == (int)StopCodes.SUCCESS)
+            if ((stopCode = EraseFlashBlock((byte)CmdPrgmr.FlashErase.FLASH_ERASE_4K, 0)) == (int)StopCodes.SUCCESS)
             {
                 sendSpinStatus("Programming Data Flash");
                 stopCode = ProgFlashPage(0, (ushort)data.Length, data);
@@ -451,7 +451,7 @@ namespace VelvoDex
                 {
                     break;
                 }
-                if (oRspPkt.status == 0 && oRspPkt.data[0] == 0)
+                if (oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_COMPLETE && oRspPkt.data[0] == (byte)CmdPrgmr.ErrorCodes.ERR_NONE)
                 {
                     return ((int)StopCodes.SUCCESS);
                 }
@@ -774,7 +774,7 @@ namespace VelvoDex
 
             oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_UNLOCK_FLASH);
 
-            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.LdrStatus.LDR_NO_ERROR)
+            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_COMPLETE)
             {
                 sendSpinStatus("Flash Unlocked successfully");
                 return ((int)StopCodes.SUCCESS);
@@ -796,7 +796,7 @@ namespace VelvoDex
 
             oCmdPkt.command = (byte)(CmdPrgmr.HostCmd.CMD_LOCK_FLASH);
 
-            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.LdrStatus.LDR_NO_ERROR)
+            if (sendCmdPkt(oCmdPkt) == (int)StopCodes.SUCCESS && GetRspPkt(out oRspPkt) == (int)StopCodes.SUCCESS && oRspPkt.status == (byte)CmdPrgmr.StatusCodes.STATUS_COMPLETE)
             {
                 sendSpinStatus("Flash Locked successfully");
                 return ((int)StopCodes.SUCCESS);
@@ -821,7 +821,7 @@ namespace VelvoDex
         {
             int stopCode;
 
-            if ((stopCode = EraseFlashBlock(0, 0)) != (int)StopCodes.SUCCESS)
+            if ((stopCode = EraseFlashBlock((byte)CmdPrgmr.FlashErase.FLASH_ERASE_4K, 0)) != (int)StopCodes.SUCCESS)
             {
                 SendMsg.PCSendMsg(_processId, "ERROR", null, "processEraseFlashTestCmd() received error erasing flash data");
             }
