@@ -214,20 +214,20 @@ namespace SELSARIA{
 
                     // A ref to the array element, so the writes below change the stored struct and
                     // not a copy.
-                    ref var ind = ref collection.Device[i];
+                    ref var item = ref collection.Device[i];
 
-                    ind.InUse = dev.inUse != 0;
+                    item.InUse = dev.inUse != 0;
 
-                    ind.SerialNumber = new byte[0];
+                    item.SerialNumber = new byte[0];
 
                     //Serial number is one that needs to be marshalled as well
                     if (dev.serial.length > 0)
                     {
-                        ind.SerialNumber = new byte[dev.serial.length];
+                        item.SerialNumber = new byte[dev.serial.length];
                     }
                     for (int iChar = 0; iChar < dev.serial.length; iChar++)
                     {
-                        ind.SerialNumber[iChar] = dev.serial.serialno[iChar];                       
+                        item.SerialNumber[iChar] = dev.serial.serialno[iChar];                       
                     }
 
                     //next entry in list

@@ -89,13 +89,13 @@ namespace VelvoDex
                 }
                 else
                 {
-                    Int32 kk = str.IndexOf('S');
-                    if (kk >= 0)
+                    Int32 pos = str.IndexOf('S');
+                    if (pos >= 0)
                     {
                         UInt32 chksum = 0;
-                        UInt32 ii, i, inchar, srec_addr;
-                        kk++;
-                        inchar = (byte)str[kk++];
+                        UInt32 dataLength, recordLength, inchar, srec_addr;
+                        pos++;
+                        inchar = (byte)str[pos++];
                         switch (inchar)
                         {
                             case '0':			// header record: begin of file
@@ -109,22 +109,22 @@ namespace VelvoDex
                                 eof = true;
                                 continue;
                             case '1':			// data record
-                                if ((i = strntoul(str, ref kk, 2)) < 3) return (null);	// malformed input, length is less then three bytes
-                                srec_addr = strntoul(str, ref kk, 4);
-                                chksum += (byte)i;
-                                ii = (byte)(i - 3);
+                                if ((recordLength = strntoul(str, ref pos, 2)) < 3) return (null);	// malformed input, length is less then three bytes
+                                srec_addr = strntoul(str, ref pos, 4);
+                                chksum += (byte)recordLength;
+                                dataLength = (byte)(recordLength - 3);
                                 break;
                             case '2':			// data record
-                                if ((i = strntoul(str, ref kk, 2)) < 4) return (null);	// malformed input, length is less then four bytes
-                                srec_addr = strntoul(str, ref kk, 6);
-                                chksum += (byte)i;
-                                ii = (byte)(i - 4);
+                                if ((recordLength = strntoul(str, ref pos, 2)) < 4) return (null);	// malformed input, length is less then four bytes
+                                srec_addr = strntoul(str, ref pos, 6);
+                                chksum += (byte)recordLength;
+                                dataLength = (byte)(recordLength - 4);
                                 break;
                             case '3':			// data record
-                                if ((i = strntoul(str, ref kk, 2)) < 5) return (null);	// malformed input, length is less then five bytes
-                                srec_addr = strntoul(str, ref kk, 8);
-                                chksum += (byte)i;
-                                ii = (byte)(i - 5);
+                                if ((recordLength = strntoul(str, ref pos, 2)) < 5) return (null);	// malformed input, length is less then five bytes
+                                srec_addr = strntoul(str, ref pos, 8);
+                                chksum += (byte)recordLength;
+                                dataLength = (byte)(recordLength - 5);
                                 break;
                             default:
                                 return (null);
@@ -137,9 +137,9 @@ namespace VelvoDex
                         }
                         //
                         // track the last address
-                        if (maxEndAddress < (srec_addr + ii))
+                        if (maxEndAddress < (srec_addr + dataLength))
                         {
-                            maxEndAddress = srec_addr + ii;
+                            maxEndAddress = srec_addr + dataLength;
                         }
                         //
                         // test to see if the end address exceeds the flash size.
@@ -149,13 +149,13 @@ namespace VelvoDex
                         }
                         byte[] write_buffer = BitConverter.GetBytes(srec_addr);
                         chksum = (UInt32)calcChecksum((Int32)chksum, ref write_buffer, 4);
-                        while (ii-- > 0)
+                        while (dataLength-- > 0)
                         {
-                            inchar = strntoul(str, ref kk, 2);
+                            inchar = strntoul(str, ref pos, 2);
                             chksum += (byte)inchar;
                             fd.flashBuffer[srec_addr++] = (byte)inchar;
                         }
-                        if ((byte)(strntoul(str, ref kk, 2) + chksum) != 0xff)
+                        if ((byte)(strntoul(str, ref pos, 2) + chksum) != 0xff)
                         {
                             return (null);
                         }

@@ -11,14 +11,14 @@ namespace VelvoDex
         static internal int BufferSize { get { return 64; } }
         static internal int HeaderSize { get{return 8;} }
 
-        internal void Encode(byte[] bdata)
+        internal void Decode(byte[] bdata)
         {
             sof = bdata[0];
             status = bdata[1];
             Array.Copy(bdata, 2, data, 0, bdata.Length - 2);
         }
 
-        internal byte[] Decode()
+        internal byte[] Encode()
         {
             byte[] bdata = new byte[HeaderSize];
             bdata[0] = sof;

@@ -5,7 +5,7 @@ namespace VelvoDex
     /// <summary>
     /// CmdPkt class represents the FW defined HID command packet structure.
     /// Using this class make sure all fields of the packet are initialized with appropriate values
-    /// Before sending packet using SELSARIAHid.Write funciton
+    /// Before sending packet using usbUtils.sendCmdPkt
     /// </summary>
     
     class CmdPkt
@@ -47,7 +47,7 @@ namespace VelvoDex
         /// </summary>
         /// <param name="buffer">raw data buffer</param>
         /// 
-        internal void Encode(byte[] buffer)
+        internal void Decode(byte[] buffer)
         {
             sof = buffer[0x00];
             command = buffer[0x01];
@@ -70,7 +70,7 @@ namespace VelvoDex
         internal UInt16 crc;
         internal byte[] rspdata = new byte[0];
 
-        internal const UInt32 LDR_CMD_MAGIC = 0x4752506B; //response from loader
+        internal const UInt32 LDR_RSP_MAGIC = 0x4752506B; //response from loader
 
         /// <summary>
         /// Parse ldr mode response format conforming to the structure in loader.h

@@ -77,7 +77,7 @@ namespace VelvoDex
             if (count > 0)
             {
                 oRspPkt = new RspPkt();
-                oRspPkt.Encode(bytes);
+                oRspPkt.Decode(bytes);
                 return (int)(StopCodes.SUCCESS);
             }
 

@@ -481,7 +481,7 @@ namespace VelvoDex
 
             LdrRsp oLdrRsp = new LdrRsp();
             oLdrRsp.Decode(rspData);
-            if (oLdrRsp.magic != LdrRsp.LDR_CMD_MAGIC)
+            if (oLdrRsp.magic != LdrRsp.LDR_RSP_MAGIC)
             {
                 SendMsg.PCSendMsg(_processId, "ERROR", null, "getLoaderResponse() did not find Loader Magic Number");
                 return (-1);
@@ -502,12 +502,12 @@ namespace VelvoDex
             int stopCode;
             LdrCmd oLdrCmd = new LdrCmd();
             byte[] bytes;
-            byte[] test = new byte[16];
+            byte[] challengeCode = new byte[16];
             oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_SN);
             if (challenge != 0)
             {
                 oLdrCmd.dataOffset = htons((ushort)LdrCmd.Size());
-                oLdrCmd.dataCount = htons((ushort)test.Length);
+                oLdrCmd.dataCount = htons((ushort)challengeCode.Length);
             }
 
             byte[] data = oLdrCmd.Encode(KeyConstants.HARDWARE_KEY);
@@ -525,9 +525,9 @@ namespace VelvoDex
                 {
                     rng.GetBytes(bytes);
                 }
-                Array.Copy(bytes, test, bytes.Length);
-                Crypt.EncryptBlock(ref test, (uint)test.Length, KeyConstants.HARDWARE_KEY, 0);
-                stopCode = ProgFlashPage((UInt32)LdrCmd.Size(), (UInt16)test.Length, test);
+                Array.Copy(bytes, challengeCode, bytes.Length);
+                Crypt.EncryptBlock(ref challengeCode, (uint)challengeCode.Length, KeyConstants.HARDWARE_KEY, 0);
+                stopCode = ProgFlashPage((UInt32)LdrCmd.Size(), (UInt16)challengeCode.Length, challengeCode);
             }
 
             if (stopCode != (int)StopCodes.SUCCESS)
@@ -548,9 +548,9 @@ namespace VelvoDex
             if (challenge > 0)
             {
                 ushort crc = 0;
-                SendMsg.SendHexMsg(_processId, "ChallengeCode", test, test.Length);
+                SendMsg.SendHexMsg(_processId, "ChallengeCode", challengeCode, challengeCode.Length);
                 SendMsg.SendHexMsg(_processId, "EncryptedSN", rspbuffer, rspbuffer.Length);
-                crc = crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, test, (uint)test.Length);
+                crc = crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, challengeCode, (uint)challengeCode.Length);
                 LdrRsp oLdrRsp = new LdrRsp();
                 byte[] b = GetLastResponse();
                 oLdrRsp.Decode(b);
@@ -564,9 +564,9 @@ namespace VelvoDex
             int stopCode;
             LdrCmd oLdrCmd = new LdrCmd();
             byte[] bytes;
-            byte[] test = new byte[16];
+            byte[] challengeCode = new byte[16];
 
-            byte[] data = new byte[3 + test.Length];
+            byte[] data = new byte[3 + challengeCode.Length];
 
             oLdrCmd.ldrCmd = htons((ushort)CmdPrgmr.LdrCmds_et.LDR_READ_MEM);
             oLdrCmd.dataOffset = htons((ushort)LdrCmd.Size());
@@ -587,11 +587,11 @@ namespace VelvoDex
                 {
                     rng.GetBytes(bytes);
                 }
-                Array.Copy(bytes, test, bytes.Length);
-                Crypt.EncryptBlock(ref test, (uint)test.Length, KeyConstants.HARDWARE_KEY, 0);
+                Array.Copy(bytes, challengeCode, bytes.Length);
+                Crypt.EncryptBlock(ref challengeCode, (uint)challengeCode.Length, KeyConstants.HARDWARE_KEY, 0);
                 Array.Copy(BitConverter.GetBytes(htons(address)), 0, data, 0, 2);
                 Array.Copy(BitConverter.GetBytes((Int16)count), 0, data, 2, 1);
-                Array.Copy(test, 0, data, 3, test.Length);
+                Array.Copy(challengeCode, 0, data, 3, challengeCode.Length);
 
                 stopCode = ProgFlashPage((UInt32)LdrCmd.Size(), (UInt16)data.Length, data);
             }
@@ -612,9 +612,9 @@ namespace VelvoDex
             }
 
             ushort crc = 0;
-            SendMsg.SendHexMsg(_processId, "ChallengeCode", test, test.Length);
+            SendMsg.SendHexMsg(_processId, "ChallengeCode", challengeCode, challengeCode.Length);
             SendMsg.SendHexMsg(_processId, "Encrypted", rspbuffer, rspbuffer.Length);
-            crc = crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, test, (uint)test.Length);
+            crc = crc16.CalcBlockCRC(KeyConstants.HARDWARE_KEY, challengeCode, (uint)challengeCode.Length);
             LdrRsp oLdrRsp = new LdrRsp();
             byte[] b = GetLastResponse();
             oLdrRsp.Decode(b);
@@ -700,7 +700,7 @@ namespace VelvoDex
 
             if ((stopCode = GetDeviceID(out oRspFlashIdPkt)) == (int)StopCodes.SUCCESS)
             {
-                SendMsg.SendHexMsg(_processId, "FlashID", oRspFlashIdPkt.Decode(), 4);
+                SendMsg.SendHexMsg(_processId, "FlashID", oRspFlashIdPkt.Encode(), 4);
             }
             else
             {
