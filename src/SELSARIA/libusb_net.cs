@@ -26,7 +26,7 @@ namespace SELSARIA{
             public USB_DEVICE_ITEM[] Device;
         }
 
-        //same asset C structures
+        //same as C structures
         internal unsafe struct usb_devices
         {
             public serial_string serial; //32
@@ -36,7 +36,7 @@ namespace SELSARIA{
             public UInt32 devinterface;
         };
 
-        //same asset C structures
+        //same as C structures
 
         internal unsafe struct serial_string
         {
@@ -45,7 +45,7 @@ namespace SELSARIA{
         };
 
          
-        //same asset C structures
+        //same as C structures
         unsafe struct usb_claim_device_info
         {
             public serial_string serial;
