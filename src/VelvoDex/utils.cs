@@ -225,7 +225,7 @@ namespace VelvoDex
         {
             int stopCode;
             CmdPkt oCmdPkt = new CmdPkt();
-            RspPkt oRspPkt = new RspPkt();
+            RspPkt oRspPkt = null;
             rspData = null;
 
             oCmdPkt.command = (byte)CmdPrgmr.HostCmd.CMD_READ_DATA;
@@ -267,7 +267,7 @@ namespace VelvoDex
             int stopCode;
             int compareStatus = (int)StopCodes.SUCCESS;
             CmdPkt oCmdPkt = new CmdPkt();
-            RspPkt oRspPkt = new RspPkt();
+            RspPkt oRspPkt = null;
             rspData = null;
             UInt32 startAddr = fd.beginAddr;
             UInt32 byteCount = fd.byteCount;
